@@ -147,17 +147,14 @@ namespace Unity.Netcode
         public void WriteValueSafe(string s, bool oneByteChars = false)
         {
             int charSize = oneByteChars ? 1 : 2;
-            if (position + 4 + s.Length * charSize > buffer.Length) throw new OverflowException("Writing past the end of the buffer");
+            Reserve(4 + s.Length * charSize);
             Put((uint)s.Length, 4);
             foreach (char c in s) Put(c, charSize);
         }
 
-        public void WriteValueSafe(in byte value)
-        {
-            if (position + 1 > buffer.Length) throw new OverflowException("Writing past the end of the buffer");
-            Put(value, 1);
-        }
+        public void WriteValueSafe(in byte value) { Reserve(1); Put(value, 1); }
 
+        private void Reserve(int bytes) { if (position + bytes > buffer.Length) throw new OverflowException("Writing past the end of the buffer"); }
         private void Put(uint value, int bytes) { for (int i = 0; i < bytes; i++) buffer[position++] = (byte)(value >> 8 * i); }
         internal byte[] ToArray() => buffer.Take(position).ToArray();
         public void Dispose() { }
