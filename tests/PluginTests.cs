@@ -101,6 +101,9 @@ public sealed class PluginTests : IDisposable
         string card = Until(_ => heard.Count == 2);
         Assert.Contains("JESTES", card);
         Assert.Equal(2, heard.Count(h => h == "Role 1") + (card.Contains("JESTES ZDRAJCA") ? 1 : 0));
+        Frame(f8: true);
+        Said("/traitor role");
+        Assert.StartsWith(card.Split(" | [")[0], Frame());
         Assert.Equal("COMPANY BETRAYAL: Gra juz trwa. Uzyj /traitor reroll albo /traitor stop.", Said("/traitor start"));
         Said("/traitor stop");
         Assert.DoesNotContain("JESTES", Until(_ => heard.Count(h => h == "Reply #RESET#") == 2));
