@@ -332,7 +332,7 @@ namespace CompanyBetrayal
         }
 
         private void ApplyRole(bool traitor) { hasRole = true; debugPreview = false; isTraitor = traitor; roleUntil = Time.unscaledTime + 5f; Logger.LogInfo("Private role received: " + (traitor ? "TRAITOR" : "CREW")); }
-        private void ShowOwnRole() { if (!hasRole) { Notice("Nie masz jeszcze roli. Host musi wpisac /traitor start."); return; } debugPreview = false; isTraitor = assignedRoles[NetworkManager.Singleton.LocalClientId]; roleUntil = Time.unscaledTime + 5f; }
+        private void ShowOwnRole() { if (!hasRole) { Notice("Nie masz jeszcze roli. Host musi wpisac /traitor start."); return; } ApplyRole(assignedRoles[NetworkManager.Singleton.LocalClientId]); }
 
         private void BroadcastReset()
         {
@@ -389,7 +389,7 @@ namespace CompanyBetrayal
             if (Event.current != null && Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.F8)
             {
                 // The preview forces the crew look and sets debugPreview, so the card can be drawn
-                // without a real role. ApplyRole and ShowOwnRole clear the flag.
+                // without a real role. ApplyRole clears the flag.
                 debugPreview = true; isTraitor = false; roleUntil = Time.unscaledTime + 5f;
                 Logger.LogInfo("CompanyBetrayal F8 local UI test triggered");
                 Notice("TEST GRAFIKI OK (F8). To nie jest wylosowana rola.");
